@@ -2,7 +2,15 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace CyleNor.Mesh
 {
@@ -142,5 +150,307 @@ namespace CyleNor.Mesh
         /// Offline nodes get a marker suffix; a null name gives just the suffix.
         /// </summary>
         public override string ToString() { return Name + (Online ? "" : " · 离线"); }
+    }
+}
+
+namespace CyleNor.Mesh
+{
+    /// <summary>
+    /// 企业组网客户端：从门户获取网络、登记设备、按 MeshConfiguration.Build 生成配置并运行组网守护进程，
+    /// 组网就绪后为边缘加速配置补上通往组网的路由与 DNS。
+    /// </summary>
+    public sealed class MeshClient
+    {
+        public static readonly MeshClient Shared = new MeshClient();
+
+        /// <summary>组网守护进程的路径（设置项 mesh_daemon），默认在程序目录下。</summary>
+        public static string DaemonPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeshDaemon.exe");
+
+        private const string ReadyLine = "ready";
+        private static readonly TimeSpan ReadyTimeout = TimeSpan.FromSeconds(30);
+        private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(15) };
+
+        private readonly object gate = new object();
+        private Process process;
+        private Task pendingConnect;
+        private MeshNetwork network;
+        private MeshDnsSettings dns;
+        private int bridgePort, dnsPort;
+        private string bridgePassword;
+        private volatile bool active;
+        private volatile string meshIP;
+
+        public bool Active { get { return active; } }
+        public bool HasProcess { get { lock (gate) return process != null; } }
+        public string MeshIP { get { return meshIP; } }
+        public event Action Changed;
+
+        private void OnChanged() { Changed?.Invoke(); }
+
+        private static HttpRequestMessage PortalRequest(HttpMethod method, string path, Dictionary<string, string> form = null)
+        {
+            var request = new HttpRequestMessage(method, Service.portal_offical + path);
+            string token = (Service.user_token ?? "").Trim();
+            if (token.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) token = token.Substring(7).Trim();
+            if (token.Length > 0) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            if (form != null) request.Content = new FormUrlEncodedContent(form);
+            return request;
+        }
+
+        private static async Task<JToken> PortalAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            string body;
+            try
+            {
+                using (HttpResponseMessage response = await Http.SendAsync(request, token))
+                    body = await response.Content.ReadAsStringAsync();
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
+            catch (Exception) { throw new InvalidOperationException(UI.WFText.T("无法连接服务器，请检查网络后重试")); }
+            JObject reply;
+            try { reply = JObject.Parse(body); }
+            catch (Exception) { throw new InvalidOperationException(UI.WFText.T("服务器响应异常，请稍后重试")); }
+            if (reply["data"] == null || reply["data"].Type == JTokenType.Null)
+                throw new InvalidOperationException((string)reply["message"] ?? UI.WFText.T("服务器响应异常，请稍后重试"));
+            return reply["data"];
+        }
+
+        /// <summary>当前账号的企业网络（enrolled 与 mesh_ip 描述本机）。</summary>
+        public async Task<List<MeshNetwork>> ListAsync(CancellationToken token)
+        {
+            JToken data = await PortalAsync(PortalRequest(HttpMethod.Get, "app/mesh/list?uuid=" + Uri.EscapeDataString(Service.device_uuid ?? "")), token);
+            return data.ToObject<List<MeshNetwork>>() ?? new List<MeshNetwork>();
+        }
+
+        public Task ConnectAsync(MeshNetwork network, MeshExit exit, bool edge, CancellationToken token)
+        {
+            Task connect;
+            lock (gate)
+            {
+                connect = ConnectCoreAsync(network, exit, edge, token);
+                pendingConnect = connect;
+            }
+            return connect;
+        }
+
+        private async Task ConnectCoreAsync(MeshNetwork mesh, MeshExit exit, bool edge, CancellationToken token)
+        {
+            await Task.Yield();
+            try
+            {
+                if (HasProcess) await DisconnectAsync();
+                string key = null, address = mesh.MeshAddress;
+                if (!mesh.Enrolled)
+                {
+                    JToken enrolment = await PortalAsync(PortalRequest(HttpMethod.Post, "app/mesh/enroll", new Dictionary<string, string>
+                    {
+                        { "order_id", mesh.OrderId.ToString() }, { "uuid", Service.device_uuid ?? "" }, { "hostname", Environment.MachineName }
+                    }), token);
+                    key = (string)enrolment["auth_key"];
+                    address = (string)enrolment["mesh_ip"] ?? address;
+                }
+                token.ThrowIfCancellationRequested();
+                MeshDnsSettings effective = mesh.Dns.Effective(MeshConfiguration.AcceptDns);
+                string account = string.IsNullOrEmpty(Service.uid) ? (Service.username ?? "") : Service.uid;
+                string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WanFlow", "mesh",
+                    string.Concat(account.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)), mesh.OrderId.ToString());
+                Directory.CreateDirectory(directory);
+                int bridge = FreePort(), dnsIn = FreePort();
+                string password = Service.SessionKeyGenerator.GenerateSessionKey();
+                JObject config = MeshConfiguration.Build(mesh, exit, effective, !edge, directory, key, Environment.MachineName, mesh.ControlUrl, bridge, dnsIn, password);
+                string configPath = Path.Combine(directory, "config.json");
+                File.WriteAllText(configPath, config.ToString());
+
+                Process daemon = StartDaemon(configPath);
+                await WaitReadyAsync(daemon, token);
+                MeshDnsSearch.Apply(MeshConfiguration.SearchDomains(mesh.DnsSuffix, effective));
+                lock (gate)
+                {
+                    network = mesh; dns = effective; bridgePort = bridge; dnsPort = dnsIn; bridgePassword = password;
+                    meshIP = address ?? "";
+                    active = true;
+                }
+                OnChanged();
+            }
+            catch (Exception)
+            {
+                await DisconnectAsync();
+                throw;
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private Process StartDaemon(string configPath)
+        {
+            bool dll = DaemonPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
+            var info = new ProcessStartInfo
+            {
+                FileName = dll ? "dotnet" : DaemonPath,
+                Arguments = (dll ? "\"" + DaemonPath + "\" " : "") + "\"" + configPath + "\"",
+                UseShellExecute = false, CreateNoWindow = true,
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
+            };
+            var daemon = new Process { StartInfo = info, EnableRaisingEvents = true };
+            daemon.Exited += (s, e) => OnDaemonExited(daemon);
+            try { daemon.Start(); }
+            catch (Exception ex) { throw new InvalidOperationException(UI.WFText.T("无法启动组网服务：") + ex.Message); }
+            lock (gate) process = daemon;
+            OnChanged();
+            return daemon;
+        }
+
+        /// <summary>等待守护进程打印就绪行；先退出时带上它的错误行。</summary>
+        private static async Task WaitReadyAsync(Process daemon, CancellationToken token)
+        {
+            string last = "";
+            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                timeout.CancelAfter(ReadyTimeout);
+                while (true)
+                {
+                    string line;
+                    try { line = await daemon.StandardOutput.ReadLineAsync(timeout.Token); }
+                    catch (OperationCanceledException)
+                    {
+                        token.ThrowIfCancellationRequested();
+                        throw new TimeoutException(UI.WFText.T("组网服务启动超时，请重试"));
+                    }
+                    if (line == null) throw new InvalidOperationException(UI.WFText.T("组网服务启动失败：") + last);
+                    if (line.Trim() == ReadyLine) return;
+                    if (line.Trim().Length > 0) last = line.Trim();
+                }
+            }
+        }
+
+        private void OnDaemonExited(Process daemon)
+        {
+            lock (gate)
+            {
+                if (!ReferenceEquals(process, daemon)) return;
+                process = null;
+                active = false;
+                meshIP = "";
+                network = null;
+            }
+            OnChanged();
+        }
+
+        /// <summary>停止守护进程并清空状态；没有运行时也可调用。</summary>
+        public async Task DisconnectAsync()
+        {
+            Process daemon;
+            lock (gate)
+            {
+                daemon = process;
+                process = null;
+                active = false;
+                meshIP = "";
+                network = null;
+            }
+            if (daemon != null)
+            {
+                try
+                {
+                    if (!daemon.HasExited) daemon.Kill(true);
+                    await daemon.WaitForExitAsync();
+                }
+                catch (Exception) { }
+                daemon.Dispose();
+            }
+            OnChanged();
+        }
+
+        /// <summary>等待进行中的组网连接结束（成功与否都不抛出其错误）。</summary>
+        public async Task WaitForPendingConnectAsync(CancellationToken token)
+        {
+            Task pending;
+            lock (gate) pending = pendingConnect;
+            if (pending == null) return;
+            try { await pending.WaitAsync(token); }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
+            catch (Exception) { }
+        }
+
+        private List<string> MeshRoutes()
+        {
+            return (network.Routes ?? new string[0]).Concat(MeshConfiguration.MeshRanges).Distinct().ToList();
+        }
+
+        private List<string> MeshDomains()
+        {
+            return MeshConfiguration.MeshDnsRules(network.DnsSuffix, dns, "mesh-dns")
+                .SelectMany(r => (r["domain_suffix"] ?? r["domain"]).Select(d => (string)d)).Distinct().ToList();
+        }
+
+        private static InvalidOperationException Unsupported()
+        {
+            return new InvalidOperationException(UI.WFText.T("当前边缘加速规则格式不支持组网，请单独连接组网或更新规则"));
+        }
+
+        /// <summary>YAML 内核配置：组网网段与域名改走组网桥接端口。</summary>
+        public string PatchEdgeConfiguration(string yaml)
+        {
+            lock (gate)
+            {
+                if (!active || network == null) return yaml;
+                int proxies = yaml.IndexOf("proxies:\r\n", StringComparison.Ordinal), rules = yaml.IndexOf("rules:\r\n", StringComparison.Ordinal);
+                if (proxies < 0 || rules < 0) throw Unsupported();
+                var ruleLines = MeshRoutes().Select(r => "  - " + (r.Contains(":") ? "IP-CIDR6," : "IP-CIDR,") + r + ",MeshBridge,no-resolve")
+                    .Concat(MeshDomains().Select(d => "  - DOMAIN-SUFFIX," + d + ",MeshBridge"));
+                string proxy = "  - name: MeshBridge\r\n    type: socks5\r\n    server: 127.0.0.1\r\n    port: " + bridgePort
+                    + "\r\n    username: wanflow\r\n    password: \"" + bridgePassword + "\"\r\n    udp: true\r\n";
+                string policy = string.Concat(MeshDomains().Select(d => "    '+." + d + "': 127.0.0.1:" + dnsPort + "\r\n"));
+                yaml = yaml.Insert(rules + "rules:\r\n".Length, string.Join("\r\n", ruleLines) + "\r\n");
+                yaml = yaml.Insert(proxies + "proxies:\r\n".Length, proxy);
+                int dnsBlock = yaml.IndexOf("dns:\r\n", StringComparison.Ordinal);
+                if (dnsBlock >= 0 && policy.Length > 0) yaml = yaml.Insert(dnsBlock + "dns:\r\n".Length, "  nameserver-policy:\r\n" + policy);
+                return yaml;
+            }
+        }
+
+        /// <summary>
+        /// 自研引擎配置：增加通往组网桥接端口的出站与组网 DNS，组网 DNS 放在 hijack-dns 之前，
+        /// 组网网段放在局域网直连规则之前，使私有站点网段进入组网。
+        /// </summary>
+        public void PatchEdgeFlowConfiguration(JObject config, IEnumerable<string> tunExclude)
+        {
+            lock (gate)
+            {
+                if (!active || network == null) return;
+                var outbounds = config["outbounds"] as JArray;
+                var rules = config["route"]?["rules"] as JArray;
+                var dnsObject = config["dns"] as JObject;
+                if (outbounds == null || rules == null || dnsObject == null) throw Unsupported();
+                outbounds.Add(new JObject
+                {
+                    ["type"] = "socks", ["tag"] = "mesh-bridge", ["server"] = "127.0.0.1", ["server_port"] = bridgePort,
+                    ["version"] = "5", ["username"] = "wanflow", ["password"] = bridgePassword
+                });
+                var servers = dnsObject["servers"] as JArray ?? (JArray)(dnsObject["servers"] = new JArray());
+                servers.Add(new JObject { ["type"] = "udp", ["tag"] = "mesh-dns", ["server"] = "127.0.0.1", ["server_port"] = dnsPort });
+                var dnsRules = dnsObject["rules"] as JArray ?? (JArray)(dnsObject["rules"] = new JArray());
+                int at = 0;
+                foreach (JToken rule in MeshConfiguration.MeshDnsRules(network.DnsSuffix, dns, "mesh-dns")) dnsRules.Insert(at++, rule);
+
+                List<string> routes = MeshRoutes(), domains = MeshDomains();
+                var target = new JObject { ["ip_cidr"] = new JArray(routes) };
+                if (domains.Count > 0) target = new JObject { ["type"] = "logical", ["mode"] = "or", ["rules"] = new JArray(target, new JObject { ["domain_suffix"] = new JArray(domains) }) };
+                int hijack = rules.Select((r, i) => (string)r["action"] == "hijack-dns" ? i : -1).Where(i => i >= 0).DefaultIfEmpty(-1).First();
+                int lan = rules.Select((r, i) => r["ip_is_private"] != null ? i : -1).Where(i => i >= 0).DefaultIfEmpty(-1).First();
+                int afterBuiltIn = rules.Select((r, i) => (string)r["action"] == "sniff" || (string)r["action"] == "hijack-dns" ? i + 1 : 0).DefaultIfEmpty(0).Max();
+                int routeAt = lan >= 0 ? lan : afterBuiltIn;
+                rules.Insert(routeAt, new JObject { ["ip_cidr"] = new JArray(routes), ["action"] = "route", ["outbound"] = "mesh-bridge" });
+                if (domains.Count > 0) rules.Insert(routeAt + 1, new JObject { ["domain_suffix"] = new JArray(domains), ["action"] = "route", ["outbound"] = "mesh-bridge" });
+                rules.Insert(hijack >= 0 ? hijack : routeAt, MeshConfiguration.DnsPassthroughRule(target, "mesh-bridge", tunExclude));
+            }
+        }
     }
 }
