@@ -828,9 +828,10 @@ namespace CyleNor
             // The tray Close item always takes the exit path, then restores the setting if the
             // user cancels or a workspace connection blocks the exit. On a confirmed exit the
             // process is killed before the restore runs.
+            bool closeOnExit = Service.CloseOnExit;
             Service.CloseOnExit = true;
             closeWanFlowWindows();
-            Service.CloseOnExit = false;
+            Service.CloseOnExit = closeOnExit;
         }
         
         // 托盘图标双击事件处理

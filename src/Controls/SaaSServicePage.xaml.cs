@@ -1305,6 +1305,7 @@ namespace CyleNor.Controls
             Service.ifConnect = true;
             Service.OV_Status = "已连接";
             Service.AddManualLog("INFO", "连接成功 - 节点: " + (Service.SelectVPN?.Name ?? "未知") + " (ID: " + (Service.SelectVPN?.Id ?? "未知") + ")");
+            ReportStatus("connected");
             await Task.Run(() => Service.StartDebugRealTimeMonitoring());
         }
 
@@ -1313,12 +1314,24 @@ namespace CyleNor.Controls
             // The mesh is stopped first, then the edge, the proxy and DNS on a worker thread. An
             // exception from the mesh step skips the rest.
             await MeshClient.Shared.DisconnectAsync();
+            bool edgeWasUp = Service.ifConnect;
             await Task.Run(() =>
             {
                 Service.StopWorkspaceEdge();
                 if (!Service.TunMode) Service.DisableSystemProxy();
                 Service.checkDNS();
             });
+            if (edgeWasUp) ReportStatus("disconnected");
+        }
+
+        /// <summary>向门户上报边缘加速的连接状态。</summary>
+        private static void ReportStatus(string status)
+        {
+            int saasId, proxyId;
+            int.TryParse(Service.SelectVPN?.Saas_Id, out saasId);
+            int.TryParse(Service.SelectVPN?.Id, out proxyId);
+            Service.SubmitStatusLog(Service.uid, Service.device_uuid, Service.app_session, status, null,
+                internalIP: Service.localIP, deviceName: Environment.MachineName, saasId: saasId, proxyId: proxyId);
         }
 
         private async Task DisconnectWorkspaceAsync()

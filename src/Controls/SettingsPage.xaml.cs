@@ -489,7 +489,7 @@ namespace CyleNor.Controls
             if (string.IsNullOrEmpty(url)) return;
             try
             {
-                Process.Start(url);
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch (Exception)
             {

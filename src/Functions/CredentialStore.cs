@@ -90,9 +90,9 @@ namespace CyleNor.Functions
         {
             try
             {
-                return LoadCredentials().FirstOrDefault(i => string.Equals(i.Username, username, StringComparison.OrdinalIgnoreCase)) ?? new CredentialItem { Username = username ?? "" };
+                return LoadCredentials().FirstOrDefault(i => string.Equals(i.Username, username, StringComparison.OrdinalIgnoreCase)) ?? new CredentialItem();
             }
-            catch (Exception) { return new CredentialItem { Username = username ?? "" }; }
+            catch (Exception) { return new CredentialItem(); }
         }
 
         /// <summary>保存（或替换）一个账号，并把它记为最近使用。</summary>
