@@ -196,6 +196,8 @@ namespace CyleNor
                     {
                         Id = (string)r["id"], Name = (string)r["name"], Content = (string)r["content"], ContentFlow = (string)r["content_flow"]
                     }).ToList();
+                    // 模板模式不使用规则组，清掉上一个服务留下的规则组
+                    lock (_saasRulePackageListLock) SaaSRulePackageList = new List<Config.SaaSRulePackage>();
                     return;
                 }
                 List<string> ids = data["packages"].Select(p => (string)p["id"]).ToList();

@@ -104,6 +104,10 @@ namespace WanFlow.Tests
                 Assert.Equal(new[] { true, true, false }, Service.SaaSRulePackageList.Select(p => p.ISSelected));
                 Assert.Contains("github.com", Service.SaaSRulePackageList[1].Domains);
 
+                Service.SelectVPN = new VPNClass { Id = "n1", Saas_Id = "s1" };
+                Ok(Service.GetRuleList);
+                Assert.Empty(Service.SaaSRulePackageList);
+
                 Ok(Service.GetSiteRule);
                 Assert.Contains("{proxy_tag}", FlowConfig.flow_content_site_remote);
                 Assert.Contains("{main_proxy}", SockConfig.sock_content_site_remote);
