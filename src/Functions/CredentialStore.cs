@@ -12,8 +12,14 @@ namespace CyleNor.Functions
     {
         public string Username = "";
         public string Password = "";
-        /// <summary>登录令牌，经 Service.Encrypt 加密保存。</summary>
-        public string Token = "";
+        /// <summary>登录令牌；写入文件时经 Service.Encrypt 加密。</summary>
+        [JsonIgnore] public string Token = "";
+        [JsonProperty("Token")]
+        private string TokenEncrypted
+        {
+            get { return string.IsNullOrEmpty(Token) ? "" : Service.Encrypt(Token); }
+            set { Token = string.IsNullOrEmpty(value) ? "" : (Service.Decrypt(value) ?? ""); }
+        }
         public string Session = "";
         public string Uuid = "";
         public string InternalIP = "";
@@ -42,7 +48,7 @@ namespace CyleNor.Functions
         public void ApplyToService()
         {
             Service.username = Username ?? "";
-            Service.user_token = string.IsNullOrEmpty(Token) ? "" : (Service.Decrypt(Token) ?? "");
+            Service.user_token = Token ?? "";
             Service.user_token_type = Service.user_token == "" ? "" : "Bearer";
             if (!string.IsNullOrEmpty(Uuid)) Service.device_uuid = Uuid;
             Service.lc_select_server_id = Server ?? "";
@@ -117,7 +123,7 @@ namespace CyleNor.Functions
             if (string.IsNullOrEmpty(Service.username)) return;
             CredentialItem item = LoadUserCredential(Service.username);
             item.Username = Service.username;
-            item.Token = string.IsNullOrEmpty(Service.user_token) ? "" : Service.Encrypt(Service.user_token);
+            item.Token = Service.user_token ?? "";
             item.Session = Service.app_session ?? "";
             item.Uuid = Service.device_uuid ?? "";
             item.InternalIP = Service.localIP ?? "";

@@ -129,6 +129,10 @@ namespace WanFlow.Tests
                 Assert.Equal(portal.Server.Url + "app/update/download", Service.download_url);
                 Assert.Equal("https://www.example.com/terms", Service.tos_url);
 
+                Service.user_name = "";
+                Ok(Service.GetUserInfo);
+                Assert.Equal("Alice", Service.user_name);
+
                 Ok(Service.UserLogout);
                 MsgBase after = Call(Service.GetDashboardInfo);
                 Assert.Equal(MsgState.Error, after.State);

@@ -34,7 +34,8 @@ namespace WanFlow.Tests
                 Assert.Equal("9123", Service.ProxyPort); Assert.Equal("ja-JP", Service.applang);
                 Assert.Equal("n2", Service.lc_select_server_id); Assert.Equal("r2", Service.lc_select_rule_id);
                 Assert.Equal("9.9.9.9", MeshConfiguration.ExitDns); Assert.False(MeshConfiguration.AcceptDns);
-                Assert.NotEqual("token-1", CredentialStore.LoadUserCredential("admin@example.com").Token);
+                Assert.Equal("token-1", CredentialStore.LoadUserCredential("admin@example.com").Token);
+                Assert.DoesNotContain("token-1", System.IO.File.ReadAllText(CredentialStore.FilePath));
             }
         }
 
