@@ -1,7 +1,7 @@
 // Stand-in for the mesh network daemon that MeshClient runs as a child process.
 // It is not the real daemon and joins no network: it parses the JSON config that
 // MeshConfiguration.Build writes, listens on the bridge (TCP) and DNS (UDP) ports the config
-// names, prints "ready" and runs until it is stopped. A bad config prints an error line and
+// names, prints "ready" and runs until it is stopped or its parent closes its input. A bad config prints an error line and
 // exits with code 1.
 using System;
 using System.IO;
@@ -41,9 +41,8 @@ namespace WanFlow.MeshDaemon
             new Thread(() => { var from = new IPEndPoint(IPAddress.Any, 0); while (true) { try { dns.Receive(ref from); } catch (Exception) { return; } } }) { IsBackground = true }.Start();
             Console.WriteLine("ready");
             Console.Out.Flush();
-            // Runs until killed, or until its standard input is closed by the parent.
+            // Runs until killed, or until the parent that started it closes its standard input.
             try { while (Console.In.ReadLine() != null) { } } catch (Exception) { }
-            Thread.Sleep(Timeout.Infinite);
             return 0;
         }
     }
