@@ -78,7 +78,7 @@ namespace WanFlow.Tests
         }
 
         [Fact]
-        public void ABadConfigFailsTheConnectWithTheDaemonsMessage()
+        public void ConnectAndListFailWithReadableMessages()
         {
             using (new Portal())
             {
