@@ -36,7 +36,12 @@ namespace CyleNor
         /// </summary>
         private static JToken PortalData(string path, Dictionary<string, string> form = null)
         {
-            string body = form == null ? RestGETOffical(portal_offical + path, "") : RestPOSTOffical(portal_offical + path, form);
+            return PortalReplyData(form == null ? RestGETOffical(portal_offical + path, "") : RestPOSTOffical(portal_offical + path, form));
+        }
+
+        /// <summary>取出门户响应正文中的 data；空正文、无法解析或门户报错时抛出可读的提示。</summary>
+        internal static JToken PortalReplyData(string body)
+        {
             if (string.IsNullOrEmpty(body)) throw new InvalidOperationException(WFText.T("无法连接服务器，请检查网络后重试"));
             JObject reply;
             try { reply = JObject.Parse(body); }

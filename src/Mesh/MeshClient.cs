@@ -206,13 +206,8 @@ namespace CyleNor.Mesh
                     body = await response.Content.ReadAsStringAsync();
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-            catch (Exception) { throw new InvalidOperationException(UI.WFText.T("无法连接服务器，请检查网络后重试")); }
-            JObject reply;
-            try { reply = JObject.Parse(body); }
-            catch (Exception) { throw new InvalidOperationException(UI.WFText.T("服务器响应异常，请稍后重试")); }
-            if (reply["data"] == null || reply["data"].Type == JTokenType.Null)
-                throw new InvalidOperationException((string)reply["message"] ?? UI.WFText.T("服务器响应异常，请稍后重试"));
-            return reply["data"];
+            catch (Exception) { body = ""; }
+            return Service.PortalReplyData(body);
         }
 
         /// <summary>当前账号的企业网络（enrolled 与 mesh_ip 描述本机）。</summary>
