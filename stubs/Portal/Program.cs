@@ -34,6 +34,7 @@ namespace WanFlow.Portal
         private readonly object gate = new object();
         private readonly Dictionary<string, string> tokens = new Dictionary<string, string>(); // token -> account
         private readonly Dictionary<string, string> faceSessions = new Dictionary<string, string>(); // session -> account
+        private readonly HashSet<string> faceVerified = new HashSet<string>(); // accounts whose face check passed
         private HttpListener listener;
         public string Url { get; private set; }
 
@@ -87,7 +88,7 @@ namespace WanFlow.Portal
                     merged.Add(HttpUtility.ParseQueryString(body));
                     form = merged;
                 }
-                if (path == "app/update/download")
+                if (path == "app/update/WanFlowSetup.cmd")
                 {
                     byte[] file = Encoding.UTF8.GetBytes((string)state["app"]["installer"]);
                     ctx.Response.ContentType = "application/octet-stream";
@@ -128,12 +129,17 @@ namespace WanFlow.Portal
         }
 
         /// <summary>Authorization 头可带或不带 "Bearer " 前缀。</summary>
-        private JObject Authorize(HttpListenerRequest request)
+        private static string Token(HttpListenerRequest request)
         {
             string header = (request.Headers["Authorization"] ?? "").Trim();
             if (header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) header = header.Substring(7).Trim();
+            return header;
+        }
+
+        private JObject Authorize(HttpListenerRequest request)
+        {
             string account;
-            if (header.Length == 0 || !tokens.TryGetValue(header, out account)) throw new Fail(401, "登录已失效，请重新登录");
+            if (!tokens.TryGetValue(Token(request), out account)) throw new Fail(401, "登录已失效，请重新登录");
             return User(account);
         }
 
@@ -141,6 +147,25 @@ namespace WanFlow.Portal
         {
             if (user["devices"] == null) user["devices"] = new JArray();
             return (JArray)user["devices"];
+        }
+
+        /// <summary>登记或刷新本机设备；账号已达设备上限且是新设备时不添加，返回 false。</summary>
+        private bool RegisterDevice(JObject user, string uuid, NameValueCollection form, HttpListenerRequest request)
+        {
+            JArray devices = Devices(user);
+            JObject device = devices.Children<JObject>().FirstOrDefault(d => (string)d["uuid"] == uuid);
+            int max = (int)user["max_devices"];
+            if (device == null)
+            {
+                if (max > 0 && devices.Count >= max) return false;
+                device = new JObject { ["uuid"] = uuid };
+                devices.Add(device);
+            }
+            device["name"] = form["device_name"] ?? "";
+            device["os"] = form["os"] ?? (string)device["os"] ?? "";
+            device["ip"] = request.RemoteEndPoint.Address.ToString();
+            device["status"] = "active";
+            return true;
         }
 
         private static string Need(NameValueCollection form, string key)
@@ -159,7 +184,7 @@ namespace WanFlow.Portal
                 case "app/info":
                     {
                         var app = (JObject)state["app"];
-                        return Ok(new JObject { ["version"] = app["version"], ["tos_url"] = app["tos_url"], ["privacy_url"] = app["privacy_url"], ["download_url"] = Url + "app/update/download" });
+                        return Ok(new JObject { ["version"] = app["version"], ["tos_url"] = app["tos_url"], ["privacy_url"] = app["privacy_url"], ["download_url"] = Url + "app/update/WanFlowSetup.cmd" });
                     }
                 case "app/login":
                     {
@@ -167,6 +192,7 @@ namespace WanFlow.Portal
                         if (user == null || (string)user["password"] != form["password"]) throw new Fail(401, "账号或密码错误");
                         string token = Guid.NewGuid().ToString("N");
                         tokens[token] = (string)user["account"];
+                        RegisterDevice(user, Need(form, "uuid"), form, request);
                         JObject profile = Profile(user);
                         profile["token"] = token;
                         profile["token_type"] = "Bearer";
@@ -176,7 +202,9 @@ namespace WanFlow.Portal
                     {
                         Need(form, "status");
                         JArray log = (JArray)(state["status_log"] ?? (state["status_log"] = new JArray()));
-                        log.Add(new JObject { ["uid"] = form["uid"], ["uuid"] = form["uuid"], ["status"] = form["status"], ["logs"] = form["logs"] });
+                        var entry = new JObject();
+                        foreach (string key in form.AllKeys) entry[key] = form[key];
+                        log.Add(entry);
                         return new JObject { ["success"] = true, ["message"] = "ok" };
                     }
             }
@@ -187,24 +215,12 @@ namespace WanFlow.Portal
                 case "app/user/info":
                     return Ok(Profile(me));
                 case "app/logout":
-                    foreach (string t in tokens.Where(p => p.Value == (string)me["account"]).Select(p => p.Key).ToList()) tokens.Remove(t);
+                    tokens.Remove(Token(request));
                     return Ok(new JObject());
                 case "app/device/check":
                     {
                         string uuid = Need(form, "uuid");
-                        JArray devices = Devices(me);
-                        JObject device = devices.Children<JObject>().FirstOrDefault(d => (string)d["uuid"] == uuid);
-                        int max = (int)me["max_devices"];
-                        if (device == null)
-                        {
-                            if (max > 0 && devices.Count >= max) throw new Fail(403, "登录设备已达上限（" + max + " 台），请先注销其他设备");
-                            device = new JObject { ["uuid"] = uuid };
-                            devices.Add(device);
-                        }
-                        device["name"] = form["device_name"] ?? "";
-                        device["os"] = form["os"] ?? "";
-                        device["ip"] = request.RemoteEndPoint.Address.ToString();
-                        device["status"] = "active";
+                        if (!RegisterDevice(me, uuid, form, request)) throw new Fail(403, "登录设备已达上限（" + me["max_devices"] + " 台），请先注销其他设备");
                         return Ok(new JObject { ["uuid"] = uuid });
                     }
                 case "app/device/logout":
@@ -285,6 +301,7 @@ namespace WanFlow.Portal
                         string account;
                         if (!faceSessions.TryGetValue(Need(form, "session"), out account) || account != (string)me["account"]) throw new Fail(404, "验证会话不存在");
                         bool verified = (bool)me["face_verified"];
+                        if (verified) faceVerified.Add((string)me["account"]);
                         return Ok(new JObject { ["verified"] = verified, ["reason"] = verified ? "" : "人脸验证未通过，请重新验证" });
                     }
                 case "app/mesh/list":
@@ -313,7 +330,7 @@ namespace WanFlow.Portal
             {
                 ["uid"] = user["uid"], ["user_name"] = user["user_name"], ["phone"] = user["phone"], ["email"] = user["email"],
                 ["role"] = user["role"], ["company"] = org["name"], ["organization_is_verified"] = org["verified"],
-                ["max_devices"] = user["max_devices"], ["face_verified"] = false,
+                ["max_devices"] = user["max_devices"], ["face_verified"] = faceVerified.Contains((string)user["account"]),
                 ["upload_limit"] = user["upload_limit"], ["download_limit"] = user["download_limit"],
                 ["account_upload_mbps"] = user["account_upload_mbps"], ["account_download_mbps"] = user["account_download_mbps"],
                 ["sales"] = org["sales"], ["tos_url"] = state["app"]["tos_url"], ["privacy_url"] = state["app"]["privacy_url"],

@@ -29,7 +29,7 @@ namespace WanFlow.Tests
             SignIn();
             Ok(Service.UserAppDeviceCheck);
             Ok(Service.GetNodeList);
-            Service.SelectVPN = Service.VpnList.First(v => v.Id == "n1").InService(saasId, "", "");
+            Service.SelectVPN = Service.VpnList.First(v => v.Id == "201").InService(saasId, "", "");
             Ok(cb => Service.GetNodeinfo(cb, CancellationToken.None));
             Ok(Service.GetRuleList);
             if (Service.saas_rule_only != 1) Service.SelectRule = Service.RuleList[0];
@@ -45,7 +45,7 @@ namespace WanFlow.Tests
             {
                 Defaults();
                 Service.ProxyPort = FreePort().ToString();
-                string json = PrepareEdge("s1");
+                string json = PrepareEdge("101");
                 Assert.Equal(SingBoxCore.StartResult.Ok, SingBoxCore.StartFromJsonAsync(json).Result);
                 var clients = new List<TcpClient>();
                 try
@@ -95,7 +95,7 @@ namespace WanFlow.Tests
             {
                 Defaults();
                 Service.ProxyPort = "18019";
-                JObject config = JObject.Parse(PrepareEdge("s1"));
+                JObject config = JObject.Parse(PrepareEdge("101"));
                 var outbounds = ((JArray)config["outbounds"]).Select(o => (string)o["tag"]).ToList();
                 Assert.Equal(new[] { "PoProxy", "MainProxy", "direct" }, outbounds);
                 JToken main = config["outbounds"][1];
@@ -114,7 +114,7 @@ namespace WanFlow.Tests
             using (new Portal())
             {
                 Defaults();
-                JObject config = JObject.Parse(PrepareEdge("s2"));
+                JObject config = JObject.Parse(PrepareEdge("102"));
                 var packageRules = RouteRules(config).Where(r => r["domain_suffix"] != null).ToList();
                 Assert.Equal(new[] { "office.com", "microsoft.com", "github.com" }, packageRules.SelectMany(r => r["domain_suffix"]).Select(d => (string)d));
                 Assert.All(packageRules, r => Assert.Equal("MainProxy", (string)r["outbound"]));
@@ -130,7 +130,7 @@ namespace WanFlow.Tests
             using (new Portal())
             {
                 Defaults();
-                PrepareEdge("s1");
+                PrepareEdge("101");
                 Service.TunMode = true; Service.EnableProxy = true; Service.GEOIP_CN_DIRECT = true; Service.RemoteDNS = true; Service.BypassLan = true;
                 Service.DnsRemoteInput = "https://dns.example.net/q"; Service.DnsLocalServer = "119.29.29.29";
                 JObject config = JObject.Parse(Service.BuildFlowConfig());

@@ -37,7 +37,6 @@ namespace WanFlow.Tests
             {
                 SignIn();
                 string self = Service.device_uuid;
-                Ok(Service.UserAppDeviceCheck);
                 Service.device_uuid = "other-device";
                 Ok(Service.UserAppDeviceCheck);
                 Service.device_uuid = "third-device";
@@ -59,18 +58,36 @@ namespace WanFlow.Tests
         }
 
         [Fact]
+        public void FaceVerificationThatPassedIsKeptAtTheNextSignIn()
+        {
+            using (new Portal())
+            {
+                SignIn("member@example.com", "member123");
+                Ok(Service.StartFaceVerify);
+                Assert.Equal(MsgState.Error, Call(Service.CheckFaceVerify).State);
+
+                SignIn();
+                Assert.False(Service.FaceVerified);
+                Ok(Service.StartFaceVerify);
+                Ok(Service.CheckFaceVerify);
+                SignIn();
+                Assert.True(Service.FaceVerified);
+            }
+        }
+
+        [Fact]
         public void NodesAndNodeInfoFillTheSelectedExit()
         {
             using (new Portal())
             {
                 SignIn();
                 Ok(Service.GetNodeList);
-                Assert.Equal(new[] { "n1", "n2", "n3" }, Service.VpnList.Select(v => v.Id));
+                Assert.Equal(new[] { "201", "202", "203" }, Service.VpnList.Select(v => v.Id));
                 VPNClass hk = Service.VpnList[0];
-                Assert.Equal(new[] { "s1", "s2" }, hk.SaasIds);
+                Assert.Equal(new[] { "101", "102" }, hk.SaasIds);
                 Assert.Equal(new[] { "50", "100" }, hk.PlanBandwidths);
 
-                Service.SelectVPN = hk.InService("s2", "云服务加速", "100");
+                Service.SelectVPN = hk.InService("102", "云服务加速", "100");
                 Ok(cb => Service.GetNodeinfo(cb, CancellationToken.None));
                 Assert.Equal(("ss", "hk1.edge.example.com", "8388", "aes-256-gcm", true, "1"),
                     (Service.SelectVPN.Of_type, Service.SelectVPN.Of_server, Service.SelectVPN.Of_port, Service.SelectVPN.Of_cipher, Service.SelectVPN.Of_IfChain, Service.SelectVPN.Saas_App_Match));
@@ -89,13 +106,13 @@ namespace WanFlow.Tests
             using (new Portal())
             {
                 SignIn();
-                Service.SelectVPN = new VPNClass { Id = "n1", Saas_Id = "s1" };
+                Service.SelectVPN = new VPNClass { Id = "201", Saas_Id = "101" };
                 Ok(Service.GetRuleList);
                 Assert.Equal(0, Service.saas_rule_only);
                 Assert.Equal(new[] { "智能分流", "全局加速" }, Service.RuleList.Select(r => r.Name));
                 Assert.Contains("{main_proxy}", Service.RuleList[0].ContentFlow);
 
-                Service.SelectVPN = new VPNClass { Id = "n1", Saas_Id = "s2" };
+                Service.SelectVPN = new VPNClass { Id = "201", Saas_Id = "102" };
                 Ok(Service.GetRuleList);
                 Assert.Equal(1, Service.saas_rule_only);
                 Assert.False(Service.SaasRulesLoading || Service.isLoadingRule);
@@ -104,7 +121,7 @@ namespace WanFlow.Tests
                 Assert.Equal(new[] { true, true, false }, Service.SaaSRulePackageList.Select(p => p.ISSelected));
                 Assert.Contains("github.com", Service.SaaSRulePackageList[1].Domains);
 
-                Service.SelectVPN = new VPNClass { Id = "n1", Saas_Id = "s1" };
+                Service.SelectVPN = new VPNClass { Id = "201", Saas_Id = "101" };
                 Ok(Service.GetRuleList);
                 Assert.Empty(Service.SaaSRulePackageList);
 
@@ -126,7 +143,7 @@ namespace WanFlow.Tests
 
                 Ok(Service.GetAppInfo);
                 Assert.Equal("1.0.1.0", Service.remote_version);
-                Assert.Equal(portal.Server.Url + "app/update/download", Service.download_url);
+                Assert.Equal(portal.Server.Url + "app/update/WanFlowSetup.cmd", Service.download_url);
                 Assert.Equal("https://www.example.com/terms", Service.tos_url);
 
                 Service.user_name = "";

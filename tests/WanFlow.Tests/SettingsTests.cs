@@ -17,7 +17,7 @@ namespace WanFlow.Tests
                 Service.user_token = "token-1";
                 Service.TunMode = true; Service.BypassLan = false; Service.CloseOnExit = true; Service.EnableProxy = false;
                 Service.RemoteDNS = false; Service.GEOIP_CN_DIRECT = false; Service.ProxyPort = "9123"; Service.applang = "ja-JP";
-                Service.lc_select_server_id = "n2"; Service.lc_select_rule_id = "r2";
+                Service.lc_select_server_id = "202"; Service.lc_select_rule_id = "r2";
                 MeshConfiguration.ExitDns = "9.9.9.9"; MeshConfiguration.AcceptDns = false;
                 CredentialStore.SaveCurrentUserCredential();
 
@@ -32,7 +32,7 @@ namespace WanFlow.Tests
                 Assert.True(Service.TunMode); Assert.False(Service.BypassLan); Assert.True(Service.CloseOnExit); Assert.False(Service.EnableProxy);
                 Assert.False(Service.RemoteDNS); Assert.False(Service.GEOIP_CN_DIRECT);
                 Assert.Equal("9123", Service.ProxyPort); Assert.Equal("ja-JP", Service.applang);
-                Assert.Equal("n2", Service.lc_select_server_id); Assert.Equal("r2", Service.lc_select_rule_id);
+                Assert.Equal("202", Service.lc_select_server_id); Assert.Equal("r2", Service.lc_select_rule_id);
                 Assert.Equal("9.9.9.9", MeshConfiguration.ExitDns); Assert.False(MeshConfiguration.AcceptDns);
                 Assert.Equal("token-1", CredentialStore.LoadUserCredential("admin@example.com").Token);
                 Assert.DoesNotContain("token-1", System.IO.File.ReadAllText(CredentialStore.FilePath));
@@ -58,11 +58,11 @@ namespace WanFlow.Tests
         [Fact]
         public void InServiceGivesACopyAndLeavesTheSharedExitAlone()
         {
-            var shared = new VPNClass { Id = "n1", Saas_Id = "s1", Plan_Name = "A", Plan_Bandwidth = "50", SaasIds = new List<string> { "s1", "s2" } };
-            VPNClass copy = shared.InService("s2", "B", "100");
-            copy.SaasIds.Add("s3");
-            Assert.Equal(("s2", "B", "100", "n1"), (copy.Saas_Id, copy.Plan_Name, copy.Plan_Bandwidth, copy.Id));
-            Assert.Equal(("s1", "A", "50"), (shared.Saas_Id, shared.Plan_Name, shared.Plan_Bandwidth));
+            var shared = new VPNClass { Id = "201", Saas_Id = "101", Plan_Name = "A", Plan_Bandwidth = "50", SaasIds = new List<string> { "101", "102" } };
+            VPNClass copy = shared.InService("102", "B", "100");
+            copy.SaasIds.Add("103");
+            Assert.Equal(("102", "B", "100", "201"), (copy.Saas_Id, copy.Plan_Name, copy.Plan_Bandwidth, copy.Id));
+            Assert.Equal(("101", "A", "50"), (shared.Saas_Id, shared.Plan_Name, shared.Plan_Bandwidth));
             Assert.Equal(2, shared.SaasIds.Count);
         }
     }
