@@ -73,7 +73,10 @@ namespace CyleNor
             try
             {
                 Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
-                Application.Current.Shutdown();
+                // 与主窗口退出时一样：先移除托盘图标，再结束进程
+                WF_MainWindow.notifyIcon?.Dispose();
+                WF_MainWindow.notifyIcon = null;
+                Process.GetCurrentProcess().Kill();
             }
             catch (Exception ex)
             {

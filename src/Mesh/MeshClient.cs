@@ -291,7 +291,7 @@ namespace CyleNor.Mesh
                 FileName = dll ? "dotnet" : DaemonPath,
                 Arguments = (dll ? "\"" + DaemonPath + "\" " : "") + "\"" + configPath + "\"",
                 UseShellExecute = false, CreateNoWindow = true,
-                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
+                RedirectStandardOutput = true, RedirectStandardInput = true
             };
             var daemon = new Process { StartInfo = info, EnableRaisingEvents = true };
             daemon.Exited += (s, e) => OnDaemonExited(daemon);
@@ -319,7 +319,12 @@ namespace CyleNor.Mesh
                         throw new TimeoutException(UI.WFText.T("组网服务启动超时，请重试"));
                     }
                     if (line == null) throw new InvalidOperationException(UI.WFText.T("组网服务启动失败：") + last);
-                    if (line.Trim() == ReadyLine) return;
+                    if (line.Trim() == ReadyLine)
+                    {
+                        // 就绪后继续读空标准输出，免得守护进程写满管道后阻塞
+                        _ = daemon.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+                        return;
+                    }
                     if (line.Trim().Length > 0) last = line.Trim();
                 }
             }

@@ -66,9 +66,36 @@ namespace WanFlow.Tests
                     bool changed = false;
                     MeshClient.Shared.Changed += () => changed = true;
                     daemon.Kill();
-                    Eventually(() => !MeshClient.Shared.HasProcess, "the exit to be noticed");
-                    Assert.True(changed);
+                    // Changed is raised after the state is cleared, so wait for it rather than for HasProcess.
+                    Eventually(() => changed, "the exit to be noticed");
+                    Assert.False(MeshClient.Shared.HasProcess);
                     Assert.False(MeshClient.Shared.Active);
+                }
+                finally
+                {
+                    MeshClient.Shared.DisconnectAsync().Wait();
+                }
+            }
+        }
+
+        [Fact]
+        public void ADaemonThatKeepsWritingAfterTheReadyLineIsNotBlocked()
+        {
+            string dir = Directory.CreateTempSubdirectory("wanflow-daemon").FullName;
+            string done = Path.Combine(dir, "done"), script = Path.Combine(dir, "daemon.sh");
+            // More output after "ready" than a pipe holds, then a mark that it got past it.
+            File.WriteAllText(script, "#!/bin/sh\necho ready\nhead -c 1000000 /dev/zero | tr '\\0' x | fold -w 100\ntouch '" + done + "'\ncat\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            MeshClient.DaemonPath = script;
+            using (new Portal())
+            {
+                SignIn();
+                var network = MeshClient.Shared.ListAsync(CancellationToken.None).Result.Single();
+                try
+                {
+                    MeshClient.Shared.ConnectAsync(network, null, true, CancellationToken.None).Wait(TimeSpan.FromSeconds(30));
+                    Eventually(() => File.Exists(done), "the daemon to write past a full pipe");
+                    Assert.True(MeshClient.Shared.HasProcess);
                 }
                 finally
                 {
