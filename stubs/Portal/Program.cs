@@ -190,9 +190,9 @@ namespace WanFlow.Portal
                     {
                         JObject user = User(Need(form, "account"));
                         if (user == null || (string)user["password"] != form["password"]) throw new Fail(401, "账号或密码错误");
+                        RegisterDevice(user, Need(form, "uuid"), form, request);
                         string token = Guid.NewGuid().ToString("N");
                         tokens[token] = (string)user["account"];
-                        RegisterDevice(user, Need(form, "uuid"), form, request);
                         JObject profile = Profile(user);
                         profile["token"] = token;
                         profile["token_type"] = "Bearer";
