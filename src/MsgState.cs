@@ -27,10 +27,6 @@ using System.Windows.Media.Animation;
 
 namespace CyleNor
 {
-    /// <summary>
-    /// Overtime shares the value 104 with Next, so the two cannot be told apart at runtime, and
-    /// ToString and switch labels will treat them as the same value.
-    /// </summary>
     public enum MsgState
     {
         Susuccess = 100,
@@ -39,7 +35,7 @@ namespace CyleNor
         Step = 103,
         Next = 104,
         Ban = 401,
-        Overtime = 104
+        Overtime = 105
     }
 
 }

@@ -64,8 +64,8 @@ namespace CyleNor
                                         if (string.IsNullOrEmpty(host))
                                             host = conn["metadata"]?["destinationIP"]?.ToString();
 
-                                        // 新连接：记录 SAAS/PoP/DIRECT 计数
-                                        if (!_seenConnIds.Contains(id))
+                                        // 新连接：记录 SAAS/PoP/DIRECT 计数（自研引擎）
+                                        if (UseSingBox && !_seenConnIds.Contains(id))
                                         {
                                             // Each connection id is counted once across polls.
                                             // ResetLogStatistics clears this set, so connections
@@ -77,7 +77,8 @@ namespace CyleNor
                                             // TCP/UDP 计数
                                             string network = conn["metadata"]?["network"]?.ToString()?.ToLowerInvariant() ?? "";
                                             // These are the same LogStats counters that
-                                            // UpdateLogStatistics increments from log lines.
+                                            // UpdateLogStatistics increments from the YAML core's
+                                            // log lines, so each engine has one counter.
                                             if (network == "tcp") LogStats.TcpCount++;
                                             else if (network == "udp") LogStats.UdpCount++;
 
@@ -145,6 +146,12 @@ namespace CyleNor
                                         // changed.
                                         LogStats.LastUpdateTime = DateTime.Now;
                                     }
+
+                                    // 已关闭的连接不再出现在列表中，移除其记录
+                                    var openIds = new HashSet<string>(conns.Select(c => c["id"]?.ToString()));
+                                    _seenConnIds.IntersectWith(openIds);
+                                    foreach (string closedId in _connLastBytes.Keys.Where(k => !openIds.Contains(k)).ToList())
+                                        _connLastBytes.Remove(closedId);
                                 }
 
                                 // Raised after LogStatsLock is released, so subscribers don't run
@@ -238,15 +245,13 @@ namespace CyleNor
                                         {
                                             // The level comes from substring matching in the order
                                             // ERROR, WARN, DEBUG, with INFO as the default. Types
-                                            // "error", "warning" and "info" are formatted with
-                                            // Chinese tags that contain none of these words. Such
-                                            // lines get a level from their payload text or else
-                                            // INFO, while other types appear as "[TYPE]" in
-                                            // uppercase.
+                                            // "error" and "warning" are formatted with the Chinese
+                                            // tags [错误] and [警告], while other types appear as
+                                            // "[TYPE]" in uppercase.
                                             string level = "INFO";
-                                            if (formattedLog.Contains("[ERROR]") || formattedLog.Contains("ERROR"))
+                                            if (formattedLog.Contains("[错误]") || formattedLog.Contains("[ERROR]") || formattedLog.Contains("ERROR"))
                                                 level = "ERROR";
-                                            else if (formattedLog.Contains("[WARN]") || formattedLog.Contains("WARN"))
+                                            else if (formattedLog.Contains("[警告]") || formattedLog.Contains("[WARN]") || formattedLog.Contains("WARN"))
                                                 level = "WARN";
                                             else if (formattedLog.Contains("[DEBUG]") || formattedLog.Contains("DEBUG"))
                                                 level = "DEBUG";
@@ -653,8 +658,8 @@ namespace CyleNor
                         LogStats.InfoCount++;
                     }
 
-                    // 连接统计
-                    if (formattedLine.Contains("[TCP]") || formattedLine.Contains("[UDP]"))
+                    // 连接统计（YAML 内核的日志行；自研引擎的连接由 /connections 轮询统计）
+                    if (!UseSingBox && (formattedLine.Contains("[TCP]") || formattedLine.Contains("[UDP]")))
                     {
                         // 检查是否是连接日志（包含 -> 符号）
                         if (formattedLine.Contains("->"))

@@ -211,6 +211,8 @@ namespace CyleNor
             catch (System.IO.IOException)
             {
                 OV_Status = GetLocalizedString("Main_Status_ConfigError");
+                action(new MsgBase { State = MsgState.Error, Message = OV_Status });
+                return;
             }
 
             //更新保存

@@ -48,6 +48,8 @@ namespace CyleNor.Controls
             
             // 加载时初始化数据
             this.Loaded += DashboardControl_Loaded;
+            // 移出可视树时停止定时器，再次加载时重新启动
+            this.Unloaded += (s, e) => dataUpdateTimer.Stop();
         }
         
         /// <summary>

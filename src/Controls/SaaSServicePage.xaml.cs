@@ -713,14 +713,14 @@ namespace CyleNor.Controls
 
         /// <summary>
         /// Records how the previous attempt ended, so the idle state can say why. An explicit
-        /// "cancelled" is kept over "failed".
+        /// "cancelled" is kept over "failed", and both are kept through the attempt's cleanup.
         /// </summary>
         private void TrackPhase(string phase)
         {
             if (phase == previousPhase) return;
             if (phase == "idle")
             {
-                if (previousPhase == "stopping" || previousPhase == "connected")
+                if ((previousPhase == "stopping" && connectionResult == "") || previousPhase == "connected")
                     connectionResult = "disconnected";
                 else if (previousPhase == "connecting" && connectionResult != "cancelled")
                     connectionResult = "failed";

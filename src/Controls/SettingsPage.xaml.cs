@@ -680,11 +680,6 @@ namespace CyleNor.Controls
                                         Service.localDNS2 = "";
                                     }
                                 }
-                                else
-                                {
-                                    Service.localDNS1 = "";
-                                    Service.localDNS2 = "";
-                                }
                             }
                         }
                     }
@@ -699,11 +694,13 @@ namespace CyleNor.Controls
         {
             try
             {
-                Ping pingSender = new Ping();
-                // A reply of any status counts as reachable; only an exception counts as
-                // unreachable.
-                PingReply pingReply = pingSender.Send(v, 1000);
-                return true;
+                using (Ping pingSender = new Ping())
+                {
+                    // Only a successful reply counts as reachable; a timed-out or failed reply
+                    // and an exception count as unreachable.
+                    PingReply pingReply = pingSender.Send(v, 1000);
+                    return pingReply.Status == IPStatus.Success;
+                }
             }
             catch
             {

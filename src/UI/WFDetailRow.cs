@@ -57,9 +57,9 @@ namespace CyleNor.UI
         {
             bool clickable = Click != null;
             title.Text = Title; value.Text = Value;
-            chevron.Visibility = clickable ? Visibility.Visible : Visibility.Collapsed;
-            // A locked row shows a lock icon instead of the chevron, but stays clickable while a
-            // handler exists.
+            chevron.Visibility = clickable || Locked ? Visibility.Visible : Visibility.Collapsed;
+            // A locked row shows a lock icon instead of the chevron, even without a handler, and
+            // stays clickable while a handler exists.
             chevron.Icon = Locked ? "lock" : "chevron";
             button.IsHitTestVisible = clickable; button.Cursor = clickable ? System.Windows.Input.Cursors.Hand : System.Windows.Input.Cursors.Arrow;
             // An explicit ValueBrush always wins; otherwise only clickable, unlocked rows get the

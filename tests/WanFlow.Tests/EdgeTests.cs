@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using CyleNor;
@@ -75,6 +76,12 @@ namespace WanFlow.Tests
                     Assert.Equal(1, stats.DirectCount);
                     Assert.Equal(new[] { "api.github.com", "www.example.org" }, stats.GetTopTargets(5).Select(t => t.Key).OrderBy(k => k));
                     Assert.Equal(5L, stats.TargetBytesStatistics["api.github.com"]);
+                    // A closed connection is forgotten by the monitor; its counts stay.
+                    clients[0].Dispose();
+                    var seen = (HashSet<string>)typeof(Service).GetField("_seenConnIds", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    var lastBytes = (Dictionary<string, long>)typeof(Service).GetField("_connLastBytes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    Eventually(() => seen.Count == 1 && lastBytes.Count == 1, "the closed connection to be forgotten");
+                    Assert.Equal(2, Service.GetLogStatistics().TcpCount);
                 }
                 finally
                 {

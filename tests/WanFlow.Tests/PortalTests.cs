@@ -17,6 +17,8 @@ namespace WanFlow.Tests
                 MsgBase wrong = Call(cb => Service.UserLogin(cb, "admin@example.com", "nope"));
                 Assert.Equal(MsgState.Error, wrong.State);
                 Assert.Equal("账号或密码错误", wrong.Message);
+                // A timeout is a state of its own, not the next-step state.
+                Assert.Equal("Overtime", MsgState.Overtime.ToString());
 
                 int renamed = 0;
                 System.EventHandler onName = (s, e) => renamed++;
