@@ -60,10 +60,6 @@ namespace CyleNor
         public string CredentialStoreLastUser = "", CredentialStoreError = "", IniFileLastUser = "", IniFileError = "";
     }
 
-    public static class CommonHelper
-    {
-    }
-
     /// <summary>连接分析统计。</summary>
     public class LogStatistics
     {
@@ -129,8 +125,4 @@ namespace CyleNor
                 Hash = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(uuid + "|" + session + "|" + level + "|" + message)));
         }
     }
-}
-
-namespace CyleNor.UserControls
-{
 }

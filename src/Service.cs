@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Animation;
-using static CyleNor.CommonHelper;
 
 namespace CyleNor
 {

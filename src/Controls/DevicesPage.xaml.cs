@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using CyleNor.UI;
-using CyleNor.UserControls;
 
 namespace CyleNor.Controls
 {

@@ -10,7 +10,6 @@ using CyleNor.Functions;
 using CyleNor.Controls.Gateway;
 using CyleNor.Mesh;
 using CyleNor.UI;
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;

@@ -6,7 +6,6 @@ using System.Windows;
 using Microsoft.Win32;
 using CyleNor.Functions;
 using CyleNor.UI;
-using CyleNor.UserControls;
 
 // Two-level routing model over one flat VPN list: the flat items are GROUPED by saas_id
 // into EDGE services (plan-name / nickname / bandwidth) and their EXITS (the existing
