@@ -52,7 +52,7 @@ namespace CyleNor
         private void ShowMain()
         {
             var main = new WF_MainWindow();
-            main.myevent += value =>
+            main.SessionEnded += value =>
             {
                 if (value == "Switch" || value == "Logout") Dispatcher.BeginInvoke(new Action(ShowLogin));
             };

@@ -286,7 +286,7 @@ namespace CyleNor
                 StopDebugRealTimeMonitoring();
                 // 清空待处理日志和已上报日志记录
                 ClearPendingLogs();
-                try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                try { if (if_timer_check_init) { timeCount = 0; timer_check.Stop(); } } catch { }
                 return;
             }
             if (!SocksProcessRun || SockProcess == null)
@@ -297,7 +297,7 @@ namespace CyleNor
                 StopDebugRealTimeMonitoring();
                 // 清空待处理日志和已上报日志记录
                 ClearPendingLogs();
-                try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                try { if (if_timer_check_init) { timeCount = 0; timer_check.Stop(); } } catch { }
                 return;
             }
 
@@ -312,7 +312,7 @@ namespace CyleNor
                     StopDebugRealTimeMonitoring();
                     // 清空待处理日志和已上报日志记录
                     ClearPendingLogs();
-                    try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                    try { if (if_timer_check_init) { timeCount = 0; timer_check.Stop(); } } catch { }
                     return;
                 }
 
@@ -338,7 +338,7 @@ namespace CyleNor
                 StopDebugRealTimeMonitoring();
                 // 清空待处理日志和已上报日志记录
                 ClearPendingLogs();
-                try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                try { if (if_timer_check_init) { timeCount = 0; timer_check.Stop(); } } catch { }
             }
             }
         }
@@ -741,7 +741,7 @@ namespace CyleNor
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
-        public static string RestGET(string url, string parmas)
+        public static string RestGET(string url, string parameters)
         {
             try
             {
@@ -751,9 +751,9 @@ namespace CyleNor
             string resRult = "";
             try
             {
-                if (parmas != "")
+                if (parameters != "")
                 {
-                    url = url + parmas;
+                    url = url + parameters;
                 }
                 RestClient client = new RestClient(url);
                 client.Proxy = null;
@@ -777,7 +777,7 @@ namespace CyleNor
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
-        public static string RestGETOffical(string url, string parmas)
+        public static string RestGETOffical(string url, string parameters)
         {
             try
             {
@@ -787,9 +787,9 @@ namespace CyleNor
             string resRult = "";
             try
             {
-                if (parmas != "")
+                if (parameters != "")
                 {
-                    url = url + parmas;
+                    url = url + parameters;
                 }
                 RestClient client = new RestClient(url);
                 client.Proxy = null;
@@ -1186,7 +1186,7 @@ namespace CyleNor
         }
 
 
-        public static void GetGlobalNetwrokFlow()
+        public static void GetGlobalNetworkFlow()
         {
             if (Mode == "5")
             {

@@ -183,7 +183,7 @@ namespace CyleNor
         private static bool _flowSystemProxyOn;
         public static System.Timers.Timer timer_check = new System.Timers.Timer(1000);
         public static bool if_timer_check_init;
-        public static int timeCount2;
+        public static int timeCount;
         public static string Mode = "5";
         public static string filePath = "";
         public static long traffic_up, traffic_down, traffic_up_delta, traffic_down_delta;

@@ -21,11 +21,11 @@ namespace CyleNor
             string Content = "";
 
             Content = SelectRule.Content;
-            string prot = "";
+            string yaml = "";
 
             if (saas_rule_only == 1 && SelectVPN.Of_type != "site")
             {
-                prot = Config.SockConfig.sock_content_saas;
+                yaml = Config.SockConfig.sock_content_saas;
                 List<Config.SaaSRulePackage> packagesSnapshot;
                 lock (_saasRulePackageListLock)
                 {
@@ -33,15 +33,15 @@ namespace CyleNor
                     packagesSnapshot = SaaSRulePackageList?.ToList() ?? new List<Config.SaaSRulePackage>();
                 }
                 string allSaasRules = Config.SaaSRuleParser.ParseAll(packagesSnapshot);
-                prot = prot.Replace("{rules}", allSaasRules);
+                yaml = yaml.Replace("{rules}", allSaasRules);
                 int appRuleTargetCode = (SelectVPN.Saas_App_Match != "0") ? 1 : 0;
                 string finalTarget = Config.SaaSRuleParser.ComputeFinalTarget(appRuleTargetCode, SelectVPN.Of_IfChain);
-                prot = Config.SaaSRuleParser.ReplaceFinalMatch(prot, finalTarget);
+                yaml = Config.SaaSRuleParser.ReplaceFinalMatch(yaml, finalTarget);
             }
             else
             {
                 Content = SelectRule.Content;
-                prot = Content;
+                yaml = Content;
             }
 
             if (SelectVPN.Of_type == "site")
@@ -54,9 +54,9 @@ namespace CyleNor
                 {
                     Content = Config.SockConfig.sock_content_site_remote;
                 }
-                prot = Content;
-                string result = $"type: trojan\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    password: " + SelectVPN.Of_password + "\r\n    skip-cert-verify: true\r\n    udp: true";
-                prot = prot.Replace("{main_proxy}", result);
+                yaml = Content;
+                string main_content = $"type: trojan\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    password: " + SelectVPN.Of_password + "\r\n    skip-cert-verify: true\r\n    udp: true";
+                yaml = yaml.Replace("{main_proxy}", main_content);
             }
             else
             {
@@ -72,11 +72,11 @@ namespace CyleNor
                 else {
                     pop_content = $"type: trojan\r\n    server: " + SelectVPN.Of_pop_public_ip + "\r\n    port: " + SelectVPN.Of_pop_public_port + "\r\n    password: " + SelectVPN.Of_pop_public_password + "\r\n    skip-cert-verify: true\r\n    udp: true";                
                 }
-                prot = prot.Replace("{pop_proxy}", pop_content);
+                yaml = yaml.Replace("{pop_proxy}", pop_content);
                 if (SelectVPN.Of_type == "default")
                 {
-                    string main_content_1 = $"type: trojan\r\n    server: " + DNS_REMOTE_DEFAULT + "\r\n    port: 2222\r\n    password: 3333\r\n    skip-cert-verify: true\r\n    udp: true";
-                    prot = prot.Replace("{main_proxy}", main_content_1);
+                    string main_content = $"type: trojan\r\n    server: " + DNS_REMOTE_DEFAULT + "\r\n    port: 2222\r\n    password: 3333\r\n    skip-cert-verify: true\r\n    udp: true";
+                    yaml = yaml.Replace("{main_proxy}", main_content);
                 }
                 else
                 {
@@ -85,78 +85,78 @@ namespace CyleNor
                     {
                         udp = $"true";
                     }
-                    if(udp == "false" && prot.Contains("#UDP_SWITCH"))
+                    if(udp == "false" && yaml.Contains("#UDP_SWITCH"))
                     {
-                        prot = prot.Replace("#UDP_SWITCH","");
+                        yaml = yaml.Replace("#UDP_SWITCH","");
                     }
                     if (SelectVPN.Of_type == "ss")
                     {
-                        string main_content_2 = $"type: ss\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    cipher: " + SelectVPN.Of_cipher + "\r\n    password: " + SelectVPN.Of_password + "\r\n    udp: " + udp + "\r\n    protocol: origin";
-                        prot = prot.Replace("{main_proxy}", main_content_2);
+                        string main_content = $"type: ss\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    cipher: " + SelectVPN.Of_cipher + "\r\n    password: " + SelectVPN.Of_password + "\r\n    udp: " + udp + "\r\n    protocol: origin";
+                        yaml = yaml.Replace("{main_proxy}", main_content);
                     }
                     else if (SelectVPN.Of_type == "socks5")
                     {
-                        string main_content_2 = $"type: socks5\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    username: " + SelectVPN.Of_username + "\r\n    password: \"" + SelectVPN.Of_password + "\"\r\n    udp: " + udp;
-                        prot = prot.Replace("{main_proxy}", main_content_2);
+                        string main_content = $"type: socks5\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    username: " + SelectVPN.Of_username + "\r\n    password: \"" + SelectVPN.Of_password + "\"\r\n    udp: " + udp;
+                        yaml = yaml.Replace("{main_proxy}", main_content);
                     }
                     else if (SelectVPN.Of_type == "http")
                     {
-                        string main_content_2 = $"type: http\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    username: " + SelectVPN.Of_username + "\r\n    password: " + SelectVPN.Of_password + "\r\n    udp: " + udp;
-                        prot = prot.Replace("{main_proxy}", main_content_2);
+                        string main_content = $"type: http\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    username: " + SelectVPN.Of_username + "\r\n    password: " + SelectVPN.Of_password + "\r\n    udp: " + udp;
+                        yaml = yaml.Replace("{main_proxy}", main_content);
                     }
                     else if (SelectVPN.Of_type == "ss-direct")
                     {
-                        string main_content_2 = $"type: ss\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    cipher: " + SelectVPN.Of_cipher + "\r\n    password: " + SelectVPN.Of_password + "\r\n    udp: " + udp + "\r\n    protocol: origin";
-                        prot = prot.Replace("{main_proxy}", main_content_2);
-                        prot = prot.Replace("dialer-proxy: PoProxy", "");
+                        string main_content = $"type: ss\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    cipher: " + SelectVPN.Of_cipher + "\r\n    password: " + SelectVPN.Of_password + "\r\n    udp: " + udp + "\r\n    protocol: origin";
+                        yaml = yaml.Replace("{main_proxy}", main_content);
+                        yaml = yaml.Replace("dialer-proxy: PoProxy", "");
                     }
                     else if (SelectVPN.Of_type == "socks5-direct")
                     {
-                        string main_content_2 = $"type: socks5\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    username: " + SelectVPN.Of_username + "\r\n    password: \"" + SelectVPN.Of_password + "\"\r\n    udp: " + udp;
-                        prot = prot.Replace("{main_proxy}", main_content_2);
-                        prot = prot.Replace("dialer-proxy: PoProxy", "");
+                        string main_content = $"type: socks5\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    username: " + SelectVPN.Of_username + "\r\n    password: \"" + SelectVPN.Of_password + "\"\r\n    udp: " + udp;
+                        yaml = yaml.Replace("{main_proxy}", main_content);
+                        yaml = yaml.Replace("dialer-proxy: PoProxy", "");
                     }
                 }
             }
             if (RemoteDNS)
             {
-                prot = prot.Replace("enhanced-mode: redir-host", "enhanced-mode: fake-ip");
-                prot = prot.Replace("strict-route: false", "strict-route: true");
+                yaml = yaml.Replace("enhanced-mode: redir-host", "enhanced-mode: fake-ip");
+                yaml = yaml.Replace("strict-route: false", "strict-route: true");
                 if (EnableCustomDNS == "1")
                 {
-                    prot = prot.Replace("  nameserver:\r\n  - https://223.5.5.5/dns-query\r\n  - https://223.6.6.6/dns-query\r\n  - 114.114.114.114\r\n  proxy-server-nameserver:\r\n  - https://223.5.5.5/dns-query\r\n  - https://223.6.6.6/dns-query\r\n  - 114.114.114.114", "  nameserver:\r\n  - " + CustomDNSIP + "\r\n  proxy-server-nameserver:\r\n  - "+ CustomDNSIP);
+                    yaml = yaml.Replace("  nameserver:\r\n  - https://223.5.5.5/dns-query\r\n  - https://223.6.6.6/dns-query\r\n  - 114.114.114.114\r\n  proxy-server-nameserver:\r\n  - https://223.5.5.5/dns-query\r\n  - https://223.6.6.6/dns-query\r\n  - 114.114.114.114", "  nameserver:\r\n  - " + CustomDNSIP + "\r\n  proxy-server-nameserver:\r\n  - "+ CustomDNSIP);
                 }
             }
             else if (SelectVPN.Of_type != "site")
             {
-                prot = prot.Replace("enhanced-mode: fake-ip", "enhanced-mode: redir-host");
+                yaml = yaml.Replace("enhanced-mode: fake-ip", "enhanced-mode: redir-host");
             }
             if (SelectVPN.Of_IfChain == false)
             {
-                prot = prot.Replace(",MainProxy", ",PoProxy");
+                yaml = yaml.Replace(",MainProxy", ",PoProxy");
             }
             if (GEOIP_CN_DIRECT == true)
             {
-                prot = prot.Replace("#  - GEOIP,CN,DIRECT", "  - GEOIP,CN,DIRECT");
-                prot = prot.Replace("#  - GEOSITE,CN,DIRECT", "  - GEOSITE,CN,DIRECT");
+                yaml = yaml.Replace("#  - GEOIP,CN,DIRECT", "  - GEOIP,CN,DIRECT");
+                yaml = yaml.Replace("#  - GEOSITE,CN,DIRECT", "  - GEOSITE,CN,DIRECT");
             }
             if (EnableProxy == true)
             {
-                prot = prot.Replace("{allowlan}", "true");
-                prot = prot.Replace("{port}", ProxyPort);
+                yaml = yaml.Replace("{allowlan}", "true");
+                yaml = yaml.Replace("{port}", ProxyPort);
             }
             else
             {
-                prot = prot.Replace("{allowlan}", "false");
-                prot = prot.Replace("{port}", ProxyPort);
+                yaml = yaml.Replace("{allowlan}", "false");
+                yaml = yaml.Replace("{port}", ProxyPort);
             }
             if (TunMode == false)
             {
-                prot = prot.Replace("{tunmode}", "false");
+                yaml = yaml.Replace("{tunmode}", "false");
             }
             else
             {
-                prot = prot.Replace("{tunmode}", "true");
+                yaml = yaml.Replace("{tunmode}", "true");
             }
             string tag = "";
             if (is64BitOS)
@@ -179,7 +179,7 @@ namespace CyleNor
             }
             try
             {
-                prot = Mesh.MeshClient.Shared.PatchEdgeConfiguration(prot);
+                yaml = Mesh.MeshClient.Shared.PatchEdgeConfiguration(yaml);
             }
             catch (Exception ex)
             {
@@ -203,7 +203,7 @@ namespace CyleNor
             {
                 using (System.IO.StreamWriter sw = new System.IO.StreamWriter(filePath))
                 {
-                    sw.WriteLine(prot);
+                    sw.WriteLine(yaml);
                     sw.Close();
                 }
             }

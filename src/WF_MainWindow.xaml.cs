@@ -34,8 +34,8 @@ namespace CyleNor
         /// Raised with "Switch" or "Logout" just before this window closes, so a subscriber can
         /// tell which account flow ended it.
         /// </summary>
-        public delegate void mydelegate(string value);
-        public event mydelegate myevent;
+        public delegate void SessionEndedHandler(string value);
+        public event SessionEndedHandler SessionEnded;
         
         // 当前显示的页面
         private System.Windows.Controls.UserControl _currentPage;
@@ -596,7 +596,7 @@ namespace CyleNor
                         WFAlert.Info(this, msgLogout.Message);
                     // Raised before Close, while this window and the cleared session are still in
                     // place.
-                    this.myevent?.Invoke("Switch");
+                    this.SessionEnded?.Invoke("Switch");
                     if (notifyIcon != null)
                     {
                         notifyIcon.Dispose();
@@ -650,7 +650,7 @@ namespace CyleNor
                             Service.username = "";
                             Service.user_token = "";
                             Service.user_token_type = "";
-                            this.myevent?.Invoke("Logout");
+                            this.SessionEnded?.Invoke("Logout");
                             if (notifyIcon != null)
                             {
                                 notifyIcon.Dispose();

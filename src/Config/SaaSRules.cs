@@ -12,7 +12,7 @@ namespace CyleNor.Config
         [JsonProperty("id")] public string Id { get; set; }
         [JsonProperty("name")] public string Name { get; set; }
         /// <summary>是否启用：只有启用的规则组参与生成配置。</summary>
-        [JsonProperty("selected")] public bool ISSelected { get; set; }
+        [JsonProperty("selected")] public bool IsSelected { get; set; }
         /// <summary>直连规则组：域名走本地 DNS，流量直连。</summary>
         [JsonProperty("direct")] public bool Direct { get; set; }
         [JsonProperty("domains")] public List<string> Domains { get; set; } = new List<string>();
@@ -24,7 +24,7 @@ namespace CyleNor.Config
     {
         private static IEnumerable<SaaSRulePackage> Selected(IEnumerable<SaaSRulePackage> packages)
         {
-            return (packages ?? Enumerable.Empty<SaaSRulePackage>()).Where(p => p != null && p.ISSelected);
+            return (packages ?? Enumerable.Empty<SaaSRulePackage>()).Where(p => p != null && p.IsSelected);
         }
 
         private static List<string> Clean(IEnumerable<string> items)

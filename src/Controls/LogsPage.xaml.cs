@@ -210,13 +210,13 @@ namespace CyleNor.Controls
             rowsSignature = signature;
 
             TargetRows.Children.Clear();
-            // Despite its name this holds the sum of the listed values, so each share is relative
-            // to the top ten only, e.g. values 6, 3 and 1 give 60%, 30% and 10%.
-            double max = 0;
-            foreach (var item in targets) max += item.Value;
+            // Each share is relative to the sum of the listed values, the top ten only, e.g.
+            // values 6, 3 and 1 give 60%, 30% and 10%.
+            double sum = 0;
+            foreach (var item in targets) sum += item.Value;
             foreach (var item in targets)
             {
-                double share = max > 0 ? item.Value / max : 0;
+                double share = sum > 0 ? item.Value / sum : 0;
                 TargetRows.Children.Add(TargetRow(item.Key, item.Value, share));
             }
         }

@@ -1729,7 +1729,7 @@ namespace CyleNor.Controls
                 {
                     // The list is copied before counting. A collection changed during the copy
                     // gives 0 for this refresh rather than an error.
-                    enabled = Service.SaaSRulePackageList == null ? 0 : Service.SaaSRulePackageList.ToList().Count(r => r.ISSelected);
+                    enabled = Service.SaaSRulePackageList == null ? 0 : Service.SaaSRulePackageList.ToList().Count(r => r.IsSelected);
                 }
                 catch (InvalidOperationException) { }
                 return WFText.F("%d 组源站已启用", enabled);

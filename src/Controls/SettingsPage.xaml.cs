@@ -521,7 +521,7 @@ namespace CyleNor.Controls
             return "Windows " + Environment.OSVersion.Version;
         }
 
-        public static string get_OSVersion()
+        public static string GetOSVersion()
         {
             try
             {

@@ -160,9 +160,9 @@ namespace WanFlow.Tests
         {
             var packages = new List<SaaSRulePackage>
             {
-                new SaaSRulePackage { ISSelected = true, Domains = { "a.com", " A.com ", "" }, IpCidrs = { "1.2.3.0/24", "2001:db8::/32" } },
-                new SaaSRulePackage { ISSelected = true, Direct = true, Domains = { "b.cn" } },
-                new SaaSRulePackage { ISSelected = false, Domains = { "off.com" } },
+                new SaaSRulePackage { IsSelected = true, Domains = { "a.com", " A.com ", "" }, IpCidrs = { "1.2.3.0/24", "2001:db8::/32" } },
+                new SaaSRulePackage { IsSelected = true, Direct = true, Domains = { "b.cn" } },
+                new SaaSRulePackage { IsSelected = false, Domains = { "off.com" } },
             };
             Assert.Equal("  - DOMAIN-SUFFIX,a.com,MainProxy\r\n  - IP-CIDR,1.2.3.0/24,MainProxy,no-resolve\r\n  - IP-CIDR6,2001:db8::/32,MainProxy,no-resolve\r\n  - DOMAIN-SUFFIX,b.cn,DIRECT",
                 SaaSRuleParser.ParseAll(packages));

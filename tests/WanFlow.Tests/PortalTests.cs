@@ -120,7 +120,7 @@ namespace WanFlow.Tests
                 Assert.False(Service.SaasRulesLoading || Service.isLoadingRule);
                 Service.GetSaasRuleProgress(out int done, out int total);
                 Assert.Equal((3, 3), (done, total));
-                Assert.Equal(new[] { true, true, false }, Service.SaaSRulePackageList.Select(p => p.ISSelected));
+                Assert.Equal(new[] { true, true, false }, Service.SaaSRulePackageList.Select(p => p.IsSelected));
                 Assert.Contains("github.com", Service.SaaSRulePackageList[1].Domains);
 
                 Service.SelectVPN = new VPNClass { Id = "201", Saas_Id = "101" };
