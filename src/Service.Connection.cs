@@ -30,7 +30,7 @@ namespace CyleNor
                 return;
             }
             // 程序启动，创建并启动配置生成任务
-            CyleNor.Service.ConfigCoreYaml((Action<MsgBase>)(msg_Config =>
+            ConfigCoreYaml(msg_Config =>
             {
                 switch (msg_Config.State)
                 {
@@ -95,7 +95,7 @@ namespace CyleNor
                         action.Invoke(new MsgBase { State = MsgState.Error, Message = msg_Config.Message });
                         break;
                 }
-            }), cancellationToken);
+            }, cancellationToken);
         }
 
         // 进程输出绑定事件：只判断核心是否启动成功/失败
@@ -104,15 +104,15 @@ namespace CyleNor
             if (!string.IsNullOrEmpty(e.Data))
             {
                 // 当检测到核心启动成功时，清理配置文件
-                if (e.Data.ToString().Contains("Start initial Compatible provider default") || e.Data.ToString().Contains("RESTful API listening at"))
+                if (e.Data.Contains("Start initial Compatible provider default") || e.Data.Contains("RESTful API listening at"))
                 {
                     clearYaml();
                 }
 
                 // 检测错误信息
-                if (e.Data.ToString().Contains("level=error") || e.Data.ToString().Contains("level=fatal"))
+                if (e.Data.Contains("level=error") || e.Data.Contains("level=fatal"))
                 {
-                    sockConnectError = ExtractErrorMessage(e.Data.ToString());
+                    sockConnectError = ExtractErrorMessage(e.Data);
                 }
             }
         }
@@ -631,8 +631,6 @@ namespace CyleNor
         {
             try
             {
-                int prefixLength = System.Net.IPAddress.Parse(subnetMask).GetAddressBytes().Length;
-
                 // 将 IP 地址和子网掩码转换为字节数组
                 byte[] ipAddressBytes = System.Net.IPAddress.Parse(ipAddress).GetAddressBytes();
                 byte[] subnetMaskBytes = System.Net.IPAddress.Parse(subnetMask).GetAddressBytes();
@@ -748,7 +746,6 @@ namespace CyleNor
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
             catch { }
-            string resRult = "";
             try
             {
                 if (parameters != "")
@@ -763,8 +760,7 @@ namespace CyleNor
                 {
                     request.AddHeader("TOKEN", user_token);
                 }
-                resRult = client.Execute(request).Content;
-                return resRult;
+                return client.Execute(request).Content;
             }
             catch (Exception)
             {
@@ -784,7 +780,6 @@ namespace CyleNor
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
             catch { }
-            string resRult = "";
             try
             {
                 if (parameters != "")
@@ -804,8 +799,7 @@ namespace CyleNor
                     }
                     request.AddHeader("Authorization", bearerToken);
                 }
-                resRult = client.Execute(request).Content;
-                return resRult;
+                return client.Execute(request).Content;
             }
             catch (Exception)
             {
@@ -828,7 +822,6 @@ namespace CyleNor
             catch (Exception)
             {
             }
-            string resRult = "";
             try
             {
                 RestClient client = new RestClient(url);
@@ -847,8 +840,7 @@ namespace CyleNor
                         request.AddParameter(item.Key, item.Value);
                     }
                 }
-                resRult = client.Execute(request).Content;
-                return resRult;
+                return client.Execute(request).Content;
             }
             catch (Exception)
             {
@@ -866,7 +858,6 @@ namespace CyleNor
             catch (Exception)
             {
             }
-            string resRult = "";
             try
             {
                 RestClient client = new RestClient(url);
@@ -885,8 +876,7 @@ namespace CyleNor
                         request.AddParameter(item.Key, item.Value);
                     }
                 }
-                resRult = client.Execute(request).Content;
-                return resRult;
+                return client.Execute(request).Content;
             }
             catch (Exception)
             {
@@ -937,7 +927,7 @@ namespace CyleNor
                     //读取是否开启系统代理
                     try
                     {
-                        if (ContentValue(strSec, "proxy").ToString() == "1")
+                        if (ContentValue(strSec, "proxy") == "1")
                         {
                             EnableProxy = true;
                         }
@@ -952,7 +942,7 @@ namespace CyleNor
                     }
 
                     //读取退出时是否断开连接
-                    if (ContentValue(strSec, "exit").ToString() == "1")
+                    if (ContentValue(strSec, "exit") == "1")
                     {
                         CloseOnExit = true;
                     }
@@ -964,7 +954,7 @@ namespace CyleNor
                     //代理端口
                     try
                     {
-                        ProxyPort = ContentValue(strSec, "proxyport").ToString();
+                        ProxyPort = ContentValue(strSec, "proxyport");
                     }
                     catch
                     {
@@ -977,7 +967,7 @@ namespace CyleNor
                     //代理用户名
                     try
                     {
-                        username = ContentValue(strSec, "username").ToString();
+                        username = ContentValue(strSec, "username");
                     }
                     catch
                     {
@@ -986,7 +976,7 @@ namespace CyleNor
                     //强制DNS
                     try
                     {
-                        forceDNS = ContentValue(strSec, "fdns").ToString();
+                        forceDNS = ContentValue(strSec, "fdns");
                     }
                     catch
                     {
@@ -995,7 +985,7 @@ namespace CyleNor
                     //DNS1
                     try
                     {
-                        originDNS1 = ContentValue(strSec, "dnsp").ToString();
+                        originDNS1 = ContentValue(strSec, "dnsp");
                     }
                     catch
                     {
@@ -1004,7 +994,7 @@ namespace CyleNor
                     //DNS2
                     try
                     {
-                        originDNS2 = ContentValue(strSec, "dnso").ToString();
+                        originDNS2 = ContentValue(strSec, "dnso");
                     }
                     catch
                     {
@@ -1013,7 +1003,7 @@ namespace CyleNor
                     //默认服务器
                     try
                     {
-                        lc_select_server_id = ContentValue(strSec, "server").ToString();
+                        lc_select_server_id = ContentValue(strSec, "server");
                     }
                     catch
                     {
@@ -1022,7 +1012,7 @@ namespace CyleNor
                     //默认分流规则
                     try
                     {
-                        lc_select_rule_id = ContentValue(strSec, "rule_id").ToString();
+                        lc_select_rule_id = ContentValue(strSec, "rule_id");
                     }
                     catch
                     {
@@ -1031,7 +1021,7 @@ namespace CyleNor
                     //默认语言
                     try
                     {
-                        applang = ContentValue(strSec, "lang").ToString();
+                        applang = ContentValue(strSec, "lang");
                     }
                     catch
                     {
@@ -1040,7 +1030,7 @@ namespace CyleNor
                     //读取是否开启智能加速
                     try
                     {
-                        if (ContentValue(strSec, "smart").ToString() == "0")
+                        if (ContentValue(strSec, "smart") == "0")
                         {
                             SmartAccl = false;
                         }
@@ -1056,7 +1046,7 @@ namespace CyleNor
                     //默认启用远程DNS
                     try
                     {
-                        if (ContentValue(strSec, "rmd").ToString() == "0")
+                        if (ContentValue(strSec, "rmd") == "0")
                         {
                             RemoteDNS = false;
                         }
@@ -1072,7 +1062,7 @@ namespace CyleNor
                     //DNS泄露防护绕过
                     try
                     {
-                        if (ContentValue(strSec, "smartbypass").ToString() == "0")
+                        if (ContentValue(strSec, "smartbypass") == "0")
                         {
                             GEOIP_CN_DIRECT = false;
                         }
@@ -1140,7 +1130,6 @@ namespace CyleNor
             byte[] bIV = Encoding.ASCII.GetBytes(Key);
             byte[] bValue = Encoding.ASCII.GetBytes(Key);
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
-            int i = DES.KeySize;
             MemoryStream ms = new MemoryStream();
             CryptoStream cs = new CryptoStream(ms, DES.CreateEncryptor(bIV, bValue), CryptoStreamMode.Write);
             StreamWriter sw = new StreamWriter(cs);

@@ -345,8 +345,6 @@ namespace CyleNor
                                         long up = json["up"]?.Value<long>() ?? 0;
                                         long down = json["down"]?.Value<long>() ?? 0;
 
-                                        string timestamp = DateTime.Now.ToString("HH:mm:ss");
-
                                         // 使用统一的格式化方法
                                         var formattedUp = FormatTrafficForUI(up);
                                         var formattedDown = FormatTrafficForUI(down);
@@ -508,8 +506,7 @@ namespace CyleNor
                 payload = payload.Replace("mihomo", "Sydatec_Core");
 
                 // 返回包含时间戳的日志
-                var result = $"{timestampStr} [SaaS加速日志] {statusStr} {payload}";
-                return result;
+                return $"{timestampStr} [SaaS加速日志] {statusStr} {payload}";
             }
             catch
             {

@@ -631,8 +631,8 @@ namespace CyleNor
         {
             try
             {
-                long upBps = upload_limit > 0 ? ((long)upload_limit * 1000L * 1000L) / 8L : 0L;
-                long downBps = download_limit > 0 ? ((long)download_limit * 1000L * 1000L) / 8L : 0L;
+                long upBps = upload_limit > 0 ? upload_limit * 1000L * 1000L / 8L : 0L;
+                long downBps = download_limit > 0 ? download_limit * 1000L * 1000L / 8L : 0L;
                 if (upBps <= 0 && downBps <= 0) return;
                 string body = "{\"up_bytes_per_sec\":" + upBps + ",\"down_bytes_per_sec\":" + downBps + "}";
                 var rc = new RestClient("http://127.0.0.1:9090/wanflow/ratelimit") { Proxy = null, Timeout = 5000 };

@@ -197,10 +197,9 @@ namespace CyleNor.Controls
         // 悬浮操作按钮，当前设备 / 离线设备都不允许注销
         private void Logout_Click(object sender, RoutedEventArgs e)
         {
-            var fe = sender as FrameworkElement;
             // Names a FrameworkElement whose DataContext is the row's DeviceRow, bound by the item
             // template.
-            var row = fe ?? null;
+            var row = sender as FrameworkElement;
             if (row == null) return;
             var dr = row.DataContext as DeviceRow;
             if (dr == null || dr.Source == null) return;
