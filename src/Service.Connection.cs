@@ -377,7 +377,7 @@ namespace CyleNor
                             throw new InvalidOperationException("边缘加速内核仍在退出，请稍后重试");
                         }
                     }
-                    if (!SockProcess.WaitForExit(MAX_PENDING_LOGS))
+                    if (!SockProcess.WaitForExit(1000))
                     {
                         throw new InvalidOperationException("边缘加速内核尚未停止");
                     }

@@ -734,7 +734,7 @@ namespace CyleNor
                                 }
                             }
 
-                            // 统计目标（根据需求：不要带端口，带后缀）
+                            // 统计目标（不带端口，带后缀）
                             if (!string.IsNullOrEmpty(destination))
                             {
                                 // 先移除端口部分，只保留域名或IP地址
@@ -1348,7 +1348,6 @@ namespace CyleNor
                 if (!string.IsNullOrEmpty(internalIP)) param.Add("internal_ip", internalIP);
                 if (!string.IsNullOrEmpty(deviceName)) param.Add("device_name", deviceName);
 
-                // 新增参数支持
                 if (saasId > 0) param.Add("saas_id", saasId.ToString());
                 if (proxyId > 0) param.Add("proxy_id", proxyId.ToString());
                 if (!string.IsNullOrEmpty(logs)) param.Add("logs", logs);
