@@ -35,14 +35,14 @@ namespace CyleNor
                 switch (msg_Config.State)
                 {
                     case MsgState.Susuccess:
-                        string path = "";
+                        string arch = "";
                         if (is64BitOS)
                         {
-                            path = "amd64";
+                            arch = "amd64";
                         }
                         else
                         {
-                            path = "i386";
+                            arch = "i386";
                         }
                         // 添加适当的延时，避免资源竞争
                         Thread.Sleep(500);
@@ -59,7 +59,7 @@ namespace CyleNor
                             }
                             OV_Status = "开始连接";
                             ifOutPut = false;
-                            string command = "cd /d " + AppDomain.CurrentDomain.BaseDirectory + "sock\\" + path + " &sock.exe -d config";
+                            string command = "cd /d " + AppDomain.CurrentDomain.BaseDirectory + "sock\\" + arch + " &sock.exe -d config";
                             if (SocksProcessRun == false)
                             {
                                 SockProcess.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + "sock\\";

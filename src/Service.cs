@@ -158,14 +158,14 @@ namespace CyleNor
             {
                 yaml = yaml.Replace("{tunmode}", "true");
             }
-            string tag = "";
+            string arch = "";
             if (is64BitOS)
             {
-                tag = "amd64";
+                arch = "amd64";
             }
             else
             {
-                tag = "i386";
+                arch = "i386";
             }
             if (cancellationToken.IsCancellationRequested)
             {
@@ -191,7 +191,7 @@ namespace CyleNor
                 action(msgBase);
                 return;
             }
-            filePath = AppDomain.CurrentDomain.BaseDirectory + "sock\\" + tag + "\\config\\config.yaml";
+            filePath = AppDomain.CurrentDomain.BaseDirectory + "sock\\" + arch + "\\config\\config.yaml";
             if (!System.IO.File.Exists(filePath))
             {
                 using (System.IO.FileStream fs = System.IO.File.Create(filePath))
@@ -327,9 +327,9 @@ namespace CyleNor
             bool wfChainFlow = SelectVPN.Of_IfChain;
             int appRuleTargetCode = (SelectVPN.Saas_App_Match != "0") ? 1 : 0;
             string saasFinalTarget = Config.SaaSRuleParser.ComputeFinalTarget(appRuleTargetCode, wfChainFlow);    //SaaS选路规则
-            string po = mainIsWFTunnel || wfChainFlow ? "MainProxy" : "PoProxy";
-            string hub = saasFinalTarget == "DIRECT" ? "direct" : po;
-            bool fakeIpMode = hub != "direct";
+            string proxyTag = mainIsWFTunnel || wfChainFlow ? "MainProxy" : "PoProxy";
+            string routeFinal = saasFinalTarget == "DIRECT" ? "direct" : proxyTag;
+            bool fakeIpMode = routeFinal != "direct";
 
             string content;
             bool useTemplateRules;
@@ -382,7 +382,7 @@ namespace CyleNor
             Config.DnsSettings.ParseLocal(DnsLocalServer, DnsLocalType, out dnsLocal, out dnsLocal_path, out dnsLocalType);
 
             string dnsLocalObj = Config.DnsSettings.BuildLocalServerObject(dnsLocal, dnsLocal_path, dnsLocalType);
-            string dnsRemoteObj = Config.DnsSettings.BuildRemoteServerObject(dnsRemote, dnsRemote_path, dnsRemoteJsonType, po);
+            string dnsRemoteObj = Config.DnsSettings.BuildRemoteServerObject(dnsRemote, dnsRemote_path, dnsRemoteJsonType, proxyTag);
 
             string fakeipServer;
             string dnsRules;
@@ -417,9 +417,9 @@ namespace CyleNor
                              .Replace("{dns_rules}", dnsRules)
                              .Replace("{dns_final}", dnsFinal);
 
-            string srcEscaped = poIsSite ? "" : Config.SaaSRuleParser.EmitSingBoxRouteRules(packagesSnapshot, po);
-            content = content.Replace("{rules}", string.IsNullOrEmpty(srcEscaped) ? "" : "," + srcEscaped)
-                             .Replace("{route_final}", hub);
+            string routeRules = poIsSite ? "" : Config.SaaSRuleParser.EmitSingBoxRouteRules(packagesSnapshot, proxyTag);
+            content = content.Replace("{rules}", string.IsNullOrEmpty(routeRules) ? "" : "," + routeRules)
+                             .Replace("{route_final}", routeFinal);
 
             // 规则集（GEOIP/GEOSITE CN）
             string cnRouteRule = "";
@@ -445,7 +445,7 @@ namespace CyleNor
                              .Replace("{dns_local_server}", dnsLocal)
                              .Replace("{dns_remote_server}", dnsRemote)
                              .Replace("{dns_remote_path}", dnsRemote_path)
-                             .Replace("{proxy_tag}", po)
+                             .Replace("{proxy_tag}", proxyTag)
                              .Replace("{tun_inbound}", tunInbound)
                              .Replace("{listen_addr}", EnableProxy ? "0.0.0.0" : "127.0.0.1")
                              .Replace("{port}", ProxyPort)
