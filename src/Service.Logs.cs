@@ -885,8 +885,8 @@ namespace CyleNor
 
             // 获取最后两部分 (e.g. com.cn or google.com)
             string last2 = parts.Length >= 2 ? string.Join(".", parts.Skip(parts.Length - 2)) : "";
-            // 获取最后三部分 (e.g. pay.google.com or a.com.cn)
-            string last3 = "";
+            // 计入统计的后缀：最后三部分或两部分 (e.g. a.com.cn or google.com)
+            string suffix = "";
 
             // When the last two labels are a listed second-level suffix, three labels are kept.
             // For example, "a.b.com.cn" becomes "*.b.com.cn", while "pay.google.com" becomes
@@ -894,24 +894,24 @@ namespace CyleNor
             if (commonSLDs.Contains(last2.ToLower()) && parts.Length >= 3)
             {
                 // 如果最后两部分是已知 SLD (com.cn)，则取到第三部分
-                last3 = string.Join(".", parts.Skip(parts.Length - 3));
+                suffix = string.Join(".", parts.Skip(parts.Length - 3));
             }
             else if (parts.Length >= 2)
             {
                 // 否则取最后两部分
-                last3 = string.Join(".", parts.Skip(parts.Length - 2));
+                suffix = string.Join(".", parts.Skip(parts.Length - 2));
             }
 
             // The exclusion check applies to the suffix, not to the full host, so every subdomain
             // of an excluded suffix is dropped.
-            if (!string.IsNullOrEmpty(last3))
+            if (!string.IsNullOrEmpty(suffix))
             {
                 // 检查是否在排除列表中
-                if (ExcludedDomains.Contains(last3))
+                if (ExcludedDomains.Contains(suffix))
                     return null; // 返回null表示排除
 
                 // 返回带星号的域名，表示通配
-                return "*." + last3;
+                return "*." + suffix;
             }
 
             return target;
