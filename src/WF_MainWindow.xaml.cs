@@ -347,7 +347,7 @@ namespace CyleNor
             {
                 _settingsPage = new SettingsPage();
                 // Subscribed once, like the other page callbacks, and routed to the live window.
-                _settingsPage.LanguageChanged += new SettingsPage.LanguageChangedHandler(code => Current?.SettingsPage_LanguageChanged(code));
+                _settingsPage.LanguageChanged += new LanguageChangedHandler(code => Current?.SettingsPage_LanguageChanged(code));
             }
             nav_settings.IsChecked = true;
             NavigateToPage(_settingsPage);

@@ -34,7 +34,6 @@ namespace CyleNor.Controls
             new[] { "de-DE", "Deutsch" }
         };
 
-        public delegate void LanguageChangedHandler(string languageCode);
         public event LanguageChangedHandler LanguageChanged;
 
         private bool ifloaded = false;
