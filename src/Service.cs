@@ -322,7 +322,7 @@ namespace CyleNor
         /// <summary>生成自研引擎的完整 sing-box JSON 配置。</summary>
         public static string BuildFlowConfig()
         {
-            bool poIsSite = SelectVPN.Of_type == "site";
+            bool isSite = SelectVPN.Of_type == "site";
             bool mainIsWFTunnel = SelectVPN.Of_type == "ss-direct" || SelectVPN.Of_type == "socks5-direct";
             bool wfChainFlow = SelectVPN.Of_IfChain;
             int appRuleTargetCode = (SelectVPN.Saas_App_Match != "0") ? 1 : 0;
@@ -333,7 +333,7 @@ namespace CyleNor
 
             string content;
             bool useTemplateRules;
-            if (poIsSite)
+            if (isSite)
             {
                 useTemplateRules = true;
                 content = Config.FlowConfig.flow_content_site_remote;
@@ -353,11 +353,11 @@ namespace CyleNor
                 return null;
             }
 
-            string dnsDetour = (useTemplateRules || poIsSite) ? null : "dns_local";
+            string dnsDetour = (useTemplateRules || isSite) ? null : "dns_local";
             string popObj = string.IsNullOrWhiteSpace(SelectVPN.Of_pop_public_ip) ? BuildOutbound("PoProxy", "trojan", DNS_REMOTE_DEFAULT, "2222", null, "3333", null, null, null) : BuildOutbound("PoProxy", SelectVPN.Of_pop_public_protocol, SelectVPN.Of_pop_public_ip, SelectVPN.Of_pop_public_port, SelectVPN.Of_pop_public_username, SelectVPN.Of_pop_public_password, null, null, dnsDetour);
 
             string mainObj;
-            if (poIsSite)
+            if (isSite)
                 mainObj = BuildOutbound("MainProxy", "trojan", SelectVPN.Of_server, SelectVPN.Of_port, null, SelectVPN.Of_password, null, null, dnsDetour);
             else if (mainIsWFTunnel)
                 mainObj = BuildOutbound("MainProxy", SelectVPN.Of_type, SelectVPN.Of_server, SelectVPN.Of_port, SelectVPN.Of_username, SelectVPN.Of_password, SelectVPN.Of_cipher, null, dnsDetour);
@@ -389,14 +389,14 @@ namespace CyleNor
             string dnsFinal;
             if (!remote)
             {
-                dnsRules = poIsSite ? "" : Config.SaaSRuleParser.EmitSingBoxDnsRules(packagesSnapshot, "dns_local", "dns_remote");
+                dnsRules = isSite ? "" : Config.SaaSRuleParser.EmitSingBoxDnsRules(packagesSnapshot, "dns_local", "dns_remote");
                 dnsFinal = fakeIpMode ? "dns_remote" : "dns_local";
                 fakeipServer = "";
             }
             else
             {
                 fakeipServer = ",{ \"type\": \"fakeip\", \"tag\": \"dns_fakeip\", \"inet4_range\": \"198.18.0.0/15\", \"inet6_range\": \"fc00::/18\" }";
-                string rulesBaseForFakeip = poIsSite ? "" : Config.SaaSRuleParser.EmitSingBoxDnsRules(packagesSnapshot, "dns_local", "dns_fakeip");
+                string rulesBaseForFakeip = isSite ? "" : Config.SaaSRuleParser.EmitSingBoxDnsRules(packagesSnapshot, "dns_local", "dns_fakeip");
                 if (fakeIpMode)
                 {
                     // 虚拟 IP：A/AAAA 查询走 fakeip
@@ -417,7 +417,7 @@ namespace CyleNor
                              .Replace("{dns_rules}", dnsRules)
                              .Replace("{dns_final}", dnsFinal);
 
-            string routeRules = poIsSite ? "" : Config.SaaSRuleParser.EmitSingBoxRouteRules(packagesSnapshot, proxyTag);
+            string routeRules = isSite ? "" : Config.SaaSRuleParser.EmitSingBoxRouteRules(packagesSnapshot, proxyTag);
             content = content.Replace("{rules}", string.IsNullOrEmpty(routeRules) ? "" : "," + routeRules)
                              .Replace("{route_final}", routeFinal);
 
